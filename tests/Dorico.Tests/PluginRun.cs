@@ -22,6 +22,10 @@ namespace Dorico.Tests
             Folder = Directory.CreateTempSubdirectory("plugin").FullName;
             Host = new StreamDeckHost.StreamDeckHost(AppContext.BaseDirectory, _ => { }, Folder);
             Host.Received += received.Enqueue;
+            Host.Received += m =>
+            {
+                if ((string)m["event"] == "sendToPropertyInspector") LastPI = (JObject)m["payload"];
+            };
         }
 
         public string Home { get; }
@@ -47,6 +51,22 @@ namespace Dorico.Tests
         }
 
         public void Do(string command) => Host.CommandAsync(command).Wait();
+
+        /// <summary>
+        /// The latest payload sent to the property inspector.
+        /// </summary>
+        public JObject LastPI { get; private set; } = new JObject();
+
+        /// <summary>
+        /// Changes settings as the property inspector page does: its whole settings, what the
+        /// plugin last sent with the changes in it.
+        /// </summary>
+        public void Set(string changes)
+        {
+            var settings = (JObject)LastPI.DeepClone();
+            settings.Merge(JObject.Parse(changes));
+            Do("settings k1 " + settings.ToString(Newtonsoft.Json.Formatting.None));
+        }
 
         /// <summary>
         /// The first message since the last call that matches; earlier ones are dropped.
