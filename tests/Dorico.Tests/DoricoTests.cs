@@ -196,5 +196,50 @@ namespace Dorico.Tests
             var saved = run.WaitFor(m => (string)m["event"] == "setSettings");
             Assert.Equal(["Edit.Undo"], saved["payload"]["cmd"].Values<string>());
         }
+
+        /// <summary>
+        /// Opens the Command key's inspector until Dorico's commands have been read.
+        /// </summary>
+        private static JObject CommandInspector(PluginRun run)
+        {
+            while (true)
+            {
+                run.Do("pi k1");
+                var pi = run.WaitForPI(p => true);
+                if (pi["l1"].HasValues) return pi;
+                Thread.Sleep(500);
+            }
+        }
+
+        [Fact]
+        public void CommandKeyInspectorShowsLevelsOneToThree()
+        {
+            using var run = Connected("se.torrenia.dorico.command");
+            var pi = CommandInspector(run);
+            Assert.Equal(["Edit", "File", "NoteInput", "Play", "Window"], Names(pi["l1"]));
+            Assert.True((bool)pi["shl2"]);
+            Assert.Equal(["Pitch", "Undo", "Redo", "Select All"], Names(pi["l2"]));
+            Assert.True((bool)pi["shl3"]);
+            Assert.Equal(["Edit.Pitch.RaiseByStep", "Edit.Pitch.LowerByStep"], pi["l3"].Select(i => (string)i["InternalName"]));
+
+            run.Set("{\"sl2\":\"Edit.Undo\"}");
+            pi = run.WaitForPI(p => (string)p["sl2"] == "Edit.Undo");
+            Assert.False((bool)pi["shl3"]);
+        }
+
+        [Fact]
+        public void CommandKeySendsTheSelectedCommandAndAlertsWithoutOne()
+        {
+            using var run = Connected("se.torrenia.dorico.command", "{\"sl1\":\"Edit\",\"sl2\":\"Edit.Undo\"}");
+            CommandInspector(run);
+            run.Do("press k1");
+            PluginRun.Until(() => File.Exists(DoricoServer.ApplicationLog));
+            Assert.Equal(["Edit.Undo"], LoggedCommands());
+            Assert.Throws<TimeoutException>(() => run.WaitFor(m => (string)m["event"] == "showAlert", 1));
+
+            run.Do("appear se.torrenia.dorico.command k2");
+            run.Do("press k2");
+            run.WaitFor(m => (string)m["event"] == "showAlert" && (string)m["context"] == "k2");
+        }
     }
 }

@@ -64,6 +64,8 @@ namespace Dorico.Tests
         public void Set(string changes)
         {
             var settings = (JObject)LastPI.DeepClone();
+            // The option lists are the plugin's to fill; the page doesn't send them back.
+            foreach (var list in new[] { "l1", "l2", "l3", "l4" }) settings.Remove(list);
             settings.Merge(JObject.Parse(changes));
             Do("settings k1 " + settings.ToString(Newtonsoft.Json.Formatting.None));
         }

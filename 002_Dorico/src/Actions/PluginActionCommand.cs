@@ -319,8 +319,11 @@ namespace Dorico.Actions
             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.INFO, $"Command:KeyPressed [{Connection.ContextId} {LogSpec()}]");
 
 
-            // Nothing sets done, so every key press shows the alert.
-            Boolean done = false;
+            // The first selected level that is a command is sent; done tells whether Dorico took
+            // it, so no command, a refused one or no connection shows the alert.
+            string command = new[] { settings.selectedLevel1, settings.selectedLevel2, settings.selectedLevel3 }
+                .FirstOrDefault(level => { DoricoController.Instance.GetItem(level, out bool isCommand, out _, out _); return isCommand; });
+            Boolean done = command != null && DoricoController.Instance.SendCommand(command, 1, out _);
 
             if (!done)
             {
