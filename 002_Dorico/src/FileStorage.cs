@@ -35,8 +35,8 @@ namespace Dorico
             string logFilePath = System.IO.Path.Combine(Tools.PluginPath, "pluginlog.txt");
             string streamDeckLogPath = System.IO.Path.Combine(Tools.StreamLogPath, "StreamDeck.log"); // Only to check if file exists
 
-            // Upload URL
-            string uploadUrl = "https://logs.example/logfiles/upload.php";
+            // Upload URL; DORICO_LOG_UPLOAD_URL points it elsewhere, e.g. at a server on this machine
+            string uploadUrl = Environment.GetEnvironmentVariable("DORICO_LOG_UPLOAD_URL") ?? "https://logs.example/logfiles/upload.php";
 
             if (!File.Exists(logFilePath))
             {
