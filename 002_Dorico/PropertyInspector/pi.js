@@ -70,6 +70,7 @@ document.querySelectorAll('[data-send]').forEach(button =>
 document.querySelectorAll('[data-tab]').forEach(button =>
     button.addEventListener('click', () => {
         showTab(button.dataset.tab);
+        settings.stab = button.dataset.tab;
         sendToPlugin({ Tab: button.dataset.tab });
     }));
 window.addEventListener('beforeunload', () => sendToPlugin({ property_inspector: 'propertyInspectorWillDisappear' }));
