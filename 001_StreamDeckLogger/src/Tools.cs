@@ -190,8 +190,9 @@ namespace StreamDeckLogger
                 if (pos != -1)
                 {
                     string newpath = PluginPath.TrimEnd('\\').TrimEnd('/');
-                    // The remainder is appended only when the path goes on past pos + 30.
-                    if (pos + 30 < path.Length) newpath = Path.Join(newpath, path.Substring(pos + 30));
+                    // What follows the folder name and its separator, if anything, is appended.
+                    int rest = pos + "se.torrenia.midi.sdPlugin".Length + 1;
+                    if (rest < path.Length) newpath = Path.Join(newpath, path.Substring(rest));
                     newpath = FixSeparators(newpath);
                     if (newpath != path)
                     {

@@ -217,7 +217,7 @@ namespace StreamDeckHost
                     print(message.ToString(Formatting.None));
                     Received?.Invoke(message);
                     var key = Lookup((string)message["context"] ?? string.Empty);
-                    if ((string)message["event"] == "setSettings" && key != null) key.Settings = (JObject)message["payload"];
+                    if ((string)message["event"] == "setSettings" && key != null) key.Settings = (JObject)message["payload"].DeepClone();
                     if ((string)message["event"] == "sendToPropertyInspector" && key?.Page != null) await key.Page.SendAsync(message);
                 }
                 print("Plugin disconnected");

@@ -26,8 +26,9 @@ namespace Dorico.Tests
             {
                 return (string)JObject.Parse(File.ReadAllText(run.GlobalSettingsPath))["DoricoGUID"];
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or Newtonsoft.Json.JsonException)
             {
+                // Missing, or being written.
                 return null;
             }
         }
@@ -240,6 +241,23 @@ namespace Dorico.Tests
             run.Do("appear se.torrenia.dorico.command k2");
             run.Do("press k2");
             run.WaitFor(m => (string)m["event"] == "showAlert" && (string)m["context"] == "k2");
+        }
+
+        [Fact]
+        public void DoricoTrafficIsLoggedAtLevelTwoAndItsMessagesAtLevelThree()
+        {
+            using var run = new PluginRun();
+            string trigger = Path.Combine(run.Folder, "EnableLogging.txt");
+            File.WriteAllText(trigger, "level2");
+            run.Start(settings: "{\"cmd\":[\"Edit.Undo\"]}");
+            PluginRun.Until(() => run.LogText.Contains("DoricoNet:Information [[DoricoRemote] Session with Dorico started]"));
+            Assert.DoesNotContain("DoricoNet:Trace", run.LogText);
+
+            Thread.Sleep(400);
+            File.WriteAllText(trigger, "level3");
+            PluginRun.Until(() => run.LogText.Contains("logging level 3 started"));
+            run.Do("press k1");
+            PluginRun.Until(() => run.LogText.Contains("DoricoNet:Trace [[DoricoRemote] Sent: {\"message\":\"command\",\"command\":\"Edit.Undo\"}]"));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,21 +54,21 @@ namespace Dorico.Tests
         public void Do(string command) => Host.CommandAsync(command).Wait();
 
         /// <summary>
-        /// The latest payload sent to the property inspector.
+        /// The page's settings: the latest payload sent to the property inspector, with the
+        /// changes made since.
         /// </summary>
         public JObject LastPI { get; private set; } = new JObject();
 
         /// <summary>
-        /// Changes settings as the property inspector page does: its whole settings, what the
-        /// plugin last sent with the changes in it.
+        /// Changes settings as the property inspector page does: it sends its whole settings.
         /// </summary>
         public void Set(string changes)
         {
+            LastPI.Merge(JObject.Parse(changes), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
             var settings = (JObject)LastPI.DeepClone();
             // The option lists are the plugin's to fill; the page doesn't send them back.
             foreach (var list in new[] { "l1", "l2", "l3", "l4" }) settings.Remove(list);
-            settings.Merge(JObject.Parse(changes));
-            Do("settings k1 " + settings.ToString(Newtonsoft.Json.Formatting.None));
+            Do("settings k1 " + settings.ToString(Formatting.None));
         }
 
         /// <summary>
