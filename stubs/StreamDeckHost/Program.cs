@@ -8,7 +8,15 @@ if (args.Length < 1)
 using var host = new StreamDeckHost.StreamDeckHost(Path.GetFullPath(args[0]), Console.WriteLine);
 await host.StartAsync();
 Console.WriteLine("Commands: appear <action> <context> [settings JSON], disappear <context>, press <context>, pi <context>, nopi <context>, send <context> <JSON>, settings <context> <JSON>, quit");
-while (Console.ReadLine() is string line && await host.CommandAsync(line))
+while (Console.ReadLine() is string line)
 {
+    try
+    {
+        if (!await host.CommandAsync(line)) break;
+    }
+    catch (Newtonsoft.Json.JsonException ex)
+    {
+        Console.WriteLine("Not JSON: " + ex.Message);
+    }
 }
 return 0;
