@@ -62,7 +62,7 @@ namespace StreamDeckHost
                 ["plugin"] = new JObject { ["uuid"] = uuid, ["version"] = manifest["Version"] },
                 ["devices"] = new JArray(new JObject { ["id"] = "device1", ["name"] = "Stream Deck", ["size"] = new JObject { ["columns"] = 5, ["rows"] = 3 }, ["type"] = 0 }),
             };
-            var start = new ProcessStartInfo(Path.Combine(pluginFolder, (string)manifest[OperatingSystem.IsWindows() ? "CodePathWin" : "CodePathMac"]))
+            var start = new ProcessStartInfo(Path.Combine(pluginFolder, (string)manifest[OperatingSystem.IsWindows() ? "CodePath" : "CodePathMac"]))
             {
                 WorkingDirectory = workingFolder,
                 UseShellExecute = false,
