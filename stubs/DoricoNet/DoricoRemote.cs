@@ -85,11 +85,11 @@ namespace DoricoNet
             logger.LogInformation("Connected to {Address}", arguments.Address);
             reading = ReadAsync();
 
-            var connect = new Request("connect", "response") { ["clientName"] = clientName, ["handshakeVersion"] = arguments.HandshakeVersion };
             string token = arguments.SessionToken;
-            if (string.IsNullOrEmpty(token))
+            bool pairing = string.IsNullOrEmpty(token);
+            var connect = new Request("connect", pairing ? "sessiontoken" : "response") { ["clientName"] = clientName, ["handshakeVersion"] = arguments.HandshakeVersion };
+            if (pairing)
             {
-                connect = new Request("connect", "sessiontoken") { ["clientName"] = clientName, ["handshakeVersion"] = arguments.HandshakeVersion };
                 CurrentStatus = "Waiting for the user to allow the connection in Dorico";
                 try
                 {

@@ -46,26 +46,19 @@ namespace BarRaider.SdTools.Payloads
 
 namespace BarRaider.SdTools.Wrappers
 {
-    public class KeyPayload
+    /// <summary>
+    /// The settings that a key event's payload carries.
+    /// </summary>
+    public abstract class SettingsPayload(JObject payload)
     {
-        public KeyPayload(JObject payload) => Settings = payload["settings"] as JObject ?? new JObject();
-
-        public JObject Settings { get; }
+        public JObject Settings { get; } = payload["settings"] as JObject ?? new JObject();
     }
 
-    public class ReceivedSettingsPayload
-    {
-        public ReceivedSettingsPayload(JObject payload) => Settings = payload["settings"] as JObject ?? new JObject();
+    public class KeyPayload(JObject payload) : SettingsPayload(payload);
 
-        public JObject Settings { get; }
-    }
+    public class ReceivedSettingsPayload(JObject payload) : SettingsPayload(payload);
 
-    public class ReceivedGlobalSettingsPayload
-    {
-        public ReceivedGlobalSettingsPayload(JObject payload) => Settings = payload["settings"] as JObject ?? new JObject();
-
-        public JObject Settings { get; }
-    }
+    public class ReceivedGlobalSettingsPayload(JObject payload) : SettingsPayload(payload);
 }
 
 namespace BarRaider.SdTools.Events
