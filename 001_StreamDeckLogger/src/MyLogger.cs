@@ -292,8 +292,8 @@ namespace StreamDeckLogger
 					shouldLogLevel3 = false;
 					ThreadCountRunning = false;
 				}
-				// Only one transition branch runs per call, checked in this order: level 3, level
-				// 2, level 1, then CPU.
+				// Only one level transition branch runs per call, checked in this order: level 3,
+				// level 2, level 1. The CPU sampler is checked after them on its own.
 				if (wasLevel3 != shouldLogLevel3)
 				{
 					if (shouldLogLevel3)
@@ -356,7 +356,7 @@ namespace StreamDeckLogger
                         Log(MyTracingLevel.INFO, LogName + ":Logger [logging level 1 ended (change)]");
 					}
 				}
-                else if (hadThreadCount != ThreadCountRunning)
+                if (hadThreadCount != ThreadCountRunning)
                 {
                     if (ThreadCountRunning)
                     {

@@ -71,10 +71,11 @@ namespace Dorico.Tests
         [Fact]
         public void CpuInTheTriggerFileReportsThreadsEveryTenSecondsUntilItIsTakenOut()
         {
-            using var run = new PluginRun().Start();
-            run.Set("{\"el\":true}");
+            using var run = new PluginRun();
+            File.WriteAllText(TriggerFile(run), "level2");
+            run.Start();
             PluginRun.Until(() => run.LogText.Contains("logging level 2 started"));
-            Write(run, "level2 cpu", "Thread count started");
+            Write(run, "level3 cpu", "Thread count started");
             PluginRun.Until(() => run.LogText.Contains("Top threads by CPU"), 15);
 
             Write(run, "level2", "Thread count stopped");
