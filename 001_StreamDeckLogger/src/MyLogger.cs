@@ -30,6 +30,7 @@ namespace StreamDeckLogger
         private static object FirstLock = new object();
         private static object CreatedLock = new object();
         private static object EndLock = new object();
+        private static object CheckLock = new object();
 
 		/// <summary>
 		/// Levels nest: level 3 implies level 2, which implies level 1. testMode turns all of them
@@ -171,7 +172,7 @@ namespace StreamDeckLogger
         {
             Task.Factory.StartNew(() =>
             {
-                CheckContent(shouldLog);
+                lock (CheckLock) CheckContent(shouldLog);
             });
         }
         /// <summary>
@@ -187,12 +188,16 @@ namespace StreamDeckLogger
                 Log(MyTracingLevel.INFO, $"{LogName}:Logger [logging level {LogLevel()} started ({pluginVersion}) (rename)]");
                 Task.Factory.StartNew(() =>
                 {
-                    CheckContent(wasDebug);
+                    lock (CheckLock) CheckContent(wasDebug);
                 });
             }
             else
             {
                 Log(MyTracingLevel.INFO, LogName + ":Logger [logging level " + LogLevel() + " ended (rename)]");
+                shouldLogLevel2 = false;
+                shouldLogLevel3 = false;
+                if (ThreadCountRunning) ThreadCpuSampler.Stop();
+                ThreadCountRunning = false;
                 UpdateBarRaiderLogger();
             }
         }
@@ -230,7 +235,7 @@ namespace StreamDeckLogger
 
 				Task.Factory.StartNew(() =>
 				{
-					CheckContent(wasDebug);
+					lock (CheckLock) CheckContent(wasDebug);
 				});
 			}
 		}
@@ -240,8 +245,8 @@ namespace StreamDeckLogger
         }
 
 		/// <summary>
-		/// Clears all levels. UpdateBarRaiderLogger sets no level when every flag is false, so the
-		/// library keeps its last level.
+		/// Clears all levels and stops the CPU sampler. UpdateBarRaiderLogger sets no level when
+		/// every flag is false, so the library keeps its last level.
 		/// </summary>
 		private static void EndExtendedLog()
 		{
@@ -254,6 +259,8 @@ namespace StreamDeckLogger
 				shouldLog = false;
 				shouldLogLevel2 = false;
 				shouldLogLevel3 = false;
+				if (ThreadCountRunning) ThreadCpuSampler.Stop();
+				ThreadCountRunning = false;
 				UpdateBarRaiderLogger();
 			}
 		}
@@ -261,7 +268,7 @@ namespace StreamDeckLogger
 		/// <summary>
 		/// Re-reads the trigger file and logs level transitions. A call within 300 ms of the
 		/// previous accepted one does nothing at all, which absorbs the Created and Changed pair a
-		/// single save often raises.
+		/// single save often raises. The watcher's calls hold CheckLock, so they run one at a time.
 		/// </summary>
 		private static void CheckContent(bool didILogDebug)
 		{

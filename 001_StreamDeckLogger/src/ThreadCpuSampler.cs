@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.Tracing;                    // EventLevel lives here
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Diagnostics.NETCore.Client;          // DiagnosticsClient, EventPipeSession
@@ -32,10 +33,13 @@ namespace StreamDeckLogger
         /// </summary>
         public static bool IsRunning => _pump != null;
 
-        /// <summary>Optional: set a friendly name for a managed thread id.</summary>
+        /// <summary>
+        /// Optional: set a friendly name for the current thread. The samples carry the system
+        /// thread id, which the runtime keeps in Thread's internal CurrentOSThreadId.
+        /// </summary>
         public static void NameCurrentThread(string name)
         {
-            try { _friendlyNames[Environment.CurrentManagedThreadId] = name; } catch { }
+            try { _friendlyNames[(int)(ulong)typeof(Thread).GetProperty("CurrentOSThreadId", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)] = name; } catch { }
         }
 
         /// <summary>
@@ -72,6 +76,8 @@ namespace StreamDeckLogger
 
                     // No rundown is requested. Samples are buffered in a 256 MB circular buffer.
                     session = client.StartEventPipeSession(providers, requestRundown: false, circularBufferMB: 256);
+                    // Stop's cancellation ends the session, and with it the Process call below.
+                    _cts.Token.Register(() => { try { session.Stop(); } catch { } });
 
                     using (var source = new EventPipeEventSource(session.EventStream))
                     {

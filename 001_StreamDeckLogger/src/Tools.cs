@@ -149,7 +149,8 @@ namespace StreamDeckLogger
                 {
                     if (IsWindows) // on windows we just replace, since ~ is never used for anything else
                     {
-                        string newpath = Path.Combine(TildePath, path.Substring(1));
+                        // The separator after the tilde is dropped, or Combine would discard TildePath.
+                        string newpath = Path.Combine(TildePath, path.Substring(1).TrimStart('\\', '/'));
                         newpath = FixSeparators(newpath);
                         if (newpath != path)
                         {
@@ -214,8 +215,11 @@ namespace StreamDeckLogger
         /// </summary>
         public static string FixSeparators(string path)
         {
+            // A leading double backslash names a network share and is kept.
+            bool share = path.StartsWith(@"\\");
             path = path.Replace("//", "/");
             path = path.Replace(@"\\", @"\");
+            if (share) path = @"\" + path;
             if (Path.DirectorySeparatorChar == '\\') path = path.Replace('/', Path.DirectorySeparatorChar);
             if (Path.DirectorySeparatorChar == '/') path = path.Replace('\\', Path.DirectorySeparatorChar);
             return path;
@@ -236,8 +240,10 @@ namespace StreamDeckLogger
             newpath = ReplaceString(newpath, "%music%", MusicPath);
             newpath = ReplaceString(newpath, "%documents%", DocumentsPath);
             newpath = ReplaceString(newpath, "%plugin%", PluginPath);
+            bool share = newpath.StartsWith(@"\\");
             newpath = newpath.Replace("//", "/");
             newpath = newpath.Replace(@"\\", @"\");
+            if (share) newpath = @"\" + newpath;
             return newpath;
         }
 

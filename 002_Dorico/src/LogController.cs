@@ -50,7 +50,8 @@ namespace Dorico {
             } else {
                 attachedIDs.Remove(contextID);
                 FileChangedEvent -= callback;
-                DetachFromLogFile();
+                // The log watcher is released only when no context is attached any more.
+                if (attachedCount == 0) DetachFromLogFile();
                 if (logFile!= null) logFile.DoMonitor = attachedCount > 0;
                 if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"LogController:DetachFromLogController [{contextID} detached from LogController]");
             }

@@ -79,8 +79,8 @@ namespace Dorico
 
         /// <summary>
         /// Polls once per interval on its own thread; a change is detected by comparing the UTC
-        /// last write time, so the first pass always reads and raises the events because the stored
-        /// time starts at DateTime.MinValue.
+        /// last write time, so the first pass that finds the file reads and raises the events
+        /// because the stored time starts at DateTime.MinValue.
         /// </summary>
         private void MonitorFile(object token)
         {
@@ -93,13 +93,14 @@ namespace Dorico
                     // but never touches the file.
                     if (DoMonitor)
                     {
-                        // Check if the file has changed
+                        // Check if the file has changed. A file that isn't there yet is
+                        // checked again on the next pass, and a failed read is tried again too.
                         FileInfo fi = new FileInfo(Path);
-                        if (fi.LastWriteTimeUtc != lastWriteTime)
+                        if (fi.Exists && fi.LastWriteTimeUtc != lastWriteTime)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"TSFile:MonitorFile [File changed, time: {fi.LastWriteTimeUtc}]");
-                            lastWriteTime = fi.LastWriteTimeUtc;
                             Read(); // Update internal content
+                            lastWriteTime = fi.LastWriteTimeUtc;
                             FileChangedEvent?.Invoke(Path);
                             FileChangedEvent2?.Invoke(WatcherChangeTypes.Changed, Path, Path);
                         }
@@ -126,7 +127,8 @@ namespace Dorico
                 catch (Exception ex)
                 {
                     if (MyLogger.ShouldILogLevel2) MyLogger.Log(TracingLevel.WARN, "TSFile:MonitorFile [WaitAny.Exception: " + ex.ToString() + "]");
-                    return;
+                    // Monitoring goes on after the interval, unless it was cancelled meanwhile.
+                    if (ct.WaitHandle.WaitOne(MonitorIntervalMs)) return;
                 }
             }
         }

@@ -130,7 +130,8 @@ namespace Dorico
 				{
                     if(IsWindows)
                     {
-                        string s = Path.Combine(TildePath, path.Substring(1));
+                        // The separator after the tilde is dropped, or Combine would discard TildePath.
+                        string s = Path.Combine(TildePath, path.Substring(1).TrimStart('\\', '/'));
                         s = FixSeparators(s);
                         if (s != path)
                         {
@@ -172,8 +173,10 @@ namespace Dorico
                 if(inxpp != -1)
                 {
                     string s = PluginPath.TrimEnd('\\').TrimEnd('/');
-                    if (inxpp + 30 < path.Length)
-                        s = Path.Join(s, path.Substring(inxpp + 30));
+                    // What follows the folder name and its separator, if anything, is appended.
+                    int rest = inxpp + "se.torrenia.midi.sdPlugin".Length + 1;
+                    if (rest < path.Length)
+                        s = Path.Join(s, path.Substring(rest));
                     s = FixSeparators(s);
                     if (s != path)
                     {
@@ -202,9 +205,11 @@ namespace Dorico
         public static string FixSeparators(string path)
         {
             // Collapses doubled separators first so a joined "dir/" + "/file" does not leave an
-            // empty segment.
+            // empty segment. A leading double backslash names a network share and is kept.
+            bool share = path.StartsWith(@"\\");
             path = path.Replace(@"//", "/");
             path = path.Replace(@"\\", @"\");
+            if (share) path = @"\" + path;
             if (Path.DirectorySeparatorChar=='\\') path=path.Replace('/', Path.DirectorySeparatorChar);
             if (Path.DirectorySeparatorChar=='/') path=path.Replace('\\', Path.DirectorySeparatorChar);
             return path;
@@ -227,8 +232,10 @@ namespace Dorico
             s = ReplaceString(s, "%music%", MusicPath);
             s = ReplaceString(s, "%documents%", DocumentsPath);
             s = ReplaceString(s, "%plugin%", PluginPath);
+            bool share = s.StartsWith(@"\\");
             s = s.Replace("//", "/");
             s = s.Replace("\\\\", "\\");
+            if (share) s = @"\" + s;
 
             return s;
         }

@@ -174,8 +174,14 @@ namespace Dorico.Tests
         [Fact]
         public void RecentCommandsAreTheLogsNewestFirstEachOnceWithoutAutoSaveAndFollowTheLog()
         {
+            // Dorico's folder is there, its log not yet; two keys follow it.
             using var run = new PluginRun();
             Directory.CreateDirectory(Path.GetDirectoryName(DoricoServer.ApplicationLog));
+            run.Start();
+            run.Do("appear se.torrenia.dorico.commandlist k2");
+            run.Do("send k2 {\"x\":\"propertyInspectorPresent\"}");
+            run.Do("send k1 {\"x\":\"propertyInspectorPresent\"}");
+            run.WaitForPI(p => true);
             File.WriteAllLines(DoricoServer.ApplicationLog,
             [
                 "2026-01-01 10:00:00.000 Executing command: Edit.Undo",
@@ -184,11 +190,11 @@ namespace Dorico.Tests
                 "2026-01-01 10:00:03.000 Executing command: Edit.Redo",
                 "2026-01-01 10:00:04.000 Executing command: Edit.Undo",
             ]);
-            run.Start();
-            run.Do("send k1 {\"x\":\"propertyInspectorPresent\"}");
             var pi = run.WaitForPI(p => p["l1"]?.HasValues == true);
             Assert.Equal(["Edit.Undo", "Edit.Redo"], Names(pi["l1"]));
 
+            // k1 still follows the log when k2's inspector closes.
+            run.Do("nopi k2");
             File.AppendAllText(DoricoServer.ApplicationLog, "2026-01-01 10:00:05.000 Executing command: NoteInput.Enter\n");
             pi = run.WaitForPI(p => p["l1"]?.Count() == 3);
             Assert.Equal(["NoteInput.Enter", "Edit.Undo", "Edit.Redo"], Names(pi["l1"]));
@@ -226,6 +232,12 @@ namespace Dorico.Tests
             run.Set("{\"sl2\":\"Edit.Undo\"}");
             pi = run.WaitForPI(p => (string)p["sl2"] == "Edit.Undo");
             Assert.False((bool)pi["shl3"]);
+
+            // Another level 1 group: the page still sends the old level 2 and 3 selections.
+            run.Set("{\"sl1\":\"NoteInput\"}");
+            pi = run.WaitForPI(p => (string)p["sl1"] == "NoteInput");
+            Assert.Equal((string)pi["l2"][0]["InternalName"], (string)pi["sl2"]);
+            Assert.Equal("NoteInput.Tuplet.Start", (string)pi["sl3"]);
         }
 
         [Fact]

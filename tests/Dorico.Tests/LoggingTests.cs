@@ -1,4 +1,8 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using StreamDeckLogger;
 
 namespace Dorico.Tests
 {
@@ -56,6 +60,12 @@ namespace Dorico.Tests
             Write(run, "level2", "logging level 2 started");
             Write(run, "debug", "logging level 2 ended");
             Write(run, "level3", "logging level 3 started");
+
+            // Renamed away, the file no longer holds any level on.
+            File.Move(TriggerFile(run), Path.Combine(run.Folder, "Disabled.txt"));
+            PluginRun.Until(() => run.LogText.Contains("ended (rename)"));
+            run.Do("send k1 {\"x\":\"propertyInspectorPresent\"}");
+            run.WaitForPI(p => p["el"]?.Value<bool>() == false);
         }
 
         [Fact]
@@ -82,6 +92,21 @@ namespace Dorico.Tests
             Thread.Sleep(11000);
             var afterStop = run.LogText.Split("Thread count stopped")[1];
             Assert.DoesNotContain("Top threads by CPU", afterStop);
+        }
+
+        [Fact]
+        public void SamplerNamesThreadsInItsReportAndStopEndsItsSession()
+        {
+            var reports = new ConcurrentQueue<string>();
+            using var done = new ManualResetEventSlim();
+            new Thread(() => { ThreadCpuSampler.NameCurrentThread("named"); done.Wait(); }).Start();
+            ThreadCpuSampler.Start(TimeSpan.FromSeconds(1), 100, reports.Enqueue);
+            PluginRun.Until(() => reports.Any(r => r.Contains("named")));
+            done.Set();
+
+            var watch = Stopwatch.StartNew();
+            ThreadCpuSampler.Stop();
+            Assert.True(watch.ElapsedMilliseconds < 1500, $"Stop took {watch.ElapsedMilliseconds} ms");
         }
     }
 }

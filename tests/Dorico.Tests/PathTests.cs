@@ -27,6 +27,7 @@ namespace Dorico.Tests
             Assert.Equal(Path.Combine(documents, "TorreNia", "x", "f.txt"), Tools.ReplaceKnownPaths(@"D:\TorreNia\x\f.txt"));
             Assert.Equal(Path.Combine(Tools.PluginPath, "Images", "a.svg"), Tools.ReplaceKnownPaths("/x/se.torrenia.midi.sdPlugin/Images/a.svg"));
             Assert.Equal("~/x", Tools.ReplaceKnownPaths("~/x"));
+            Assert.Equal(Path.Combine(Dorico.Tools.PluginPath, "Images", "a.svg"), Dorico.Tools.ReplaceKnownPaths("/x/se.torrenia.midi.sdPlugin/Images/a.svg"));
         }
 
         [Fact]

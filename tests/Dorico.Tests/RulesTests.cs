@@ -15,6 +15,7 @@ namespace Dorico.Tests
             [CanBeEmpty][JsonProperty("e")] public string Optional { get; set; } = "old";
             [JsonProperty("b")] public bool Flag { get; set; }
             [JsonProperty("i")] public int? Number { get; set; }
+            [JsonProperty("n")] public int Count { get; set; } = 5;
             [DelayedSave][JsonProperty("cmd")] public List<string> Commands { get; set; } = [];
             [DoNotSave][JsonProperty("l")] public List<string> Items { get; set; } = ["a"];
             [DoNotSave][JsonProperty("h")] public string Html { get; set; } = "<b>x</b>";
@@ -38,6 +39,13 @@ namespace Dorico.Tests
             Assert.True(settings.HandleSetting("i", "12", out _));
             Assert.Equal(12, settings.Number);
             Assert.False(settings.HandleSetting("i", "12", out _));
+            // A value that doesn't parse is refused and the old value is kept.
+            Assert.False(settings.HandleSetting("b", "yes", out _));
+            Assert.True(settings.Flag);
+            Assert.False(settings.HandleSetting("i", "x", out _));
+            Assert.Equal(12, settings.Number);
+            Assert.False(settings.HandleSetting("n", "x", out _));
+            Assert.Equal(5, settings.Count);
             Assert.False(settings.HandleSetting("unknown", "x", out _));
             Assert.True(settings.ChangeMade);
         }

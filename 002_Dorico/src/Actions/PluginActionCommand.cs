@@ -478,7 +478,8 @@ namespace Dorico.Actions
                 this.settings.Level2 = DoricoController.Instance.GetLevel2(this.settings.selectedLevel1);
                 if (this.settings.Level2.Count > 0)
                 {
-                    if (String.IsNullOrEmpty(this.settings.selectedLevel2))
+                    // A selection from another level 1 group is replaced as an empty one is.
+                    if (!this.settings.Level2.Any(x => x.InternalName == this.settings.selectedLevel2))
                     {
                         this.settings.selectedLevel2 = this.settings.Level2[0].InternalName;
                     }
@@ -509,7 +510,7 @@ namespace Dorico.Actions
 
                     if (this.settings.Level3.Count > 0)
                     {
-                        if (String.IsNullOrEmpty(this.settings.selectedLevel3))
+                        if (!this.settings.Level3.Any(x => x.InternalName == this.settings.selectedLevel3))
                         {
                             this.settings.selectedLevel3 = this.settings.Level3[0].InternalName;
                         }

@@ -484,8 +484,9 @@ namespace Dorico.Actions
 
             UploadResult? uploadResult = await FileStorage.UploadLogFileHttpAsync(Connection.ContextId);
 
-            // stop the animation
+            // stop the animation, and let a dot that is being shown finish before the result
             cts.Cancel();
+            try { await dotTask; } catch (OperationCanceledException) { }
 
             if (uploadResult.Success)
             {
@@ -525,12 +526,13 @@ namespace Dorico.Actions
 
         private void PrepareThings()
         {
-            // The popup name is set only for this preparation and cleared at the end so news is
-            // shown once.
+            // The popup name is set only for this preparation, sent to the panel when there is
+            // news, and cleared at the end so news is shown once.
             settings.showPopupWindow = GlobalSettings.NewsToDisplay(CurrentVersion, Connection);
             ShowState(string.Empty, false);
             PrepareDropDowns();
             PrepareLoggingCheckbox();
+            if (!string.IsNullOrEmpty(settings.showPopupWindow)) _ = SendToPI();
             settings.showPopupWindow = string.Empty; // One time show!
         }
 

@@ -122,10 +122,9 @@ namespace Dorico.Actions
                 {
                     if (prop.PropertyType == typeof(bool))
                     {
-                        // An unparsable value leaves convertedValue null. The comparison below
-                        // then sees a change, so a bool property is set to null and SetValue
-                        // throws.
-                        if (bool.TryParse(newValue, out var list)) convertedValue = list;
+                        // A value that doesn't parse, here and for the types below, is refused
+                        // and the old value kept.
+                        if (bool.TryParse(newValue, out var list)) convertedValue = list; else return false;
                     }
                     else if (prop.PropertyType == typeof(bool?))
                     {
@@ -135,12 +134,12 @@ namespace Dorico.Actions
                         }
                         else
                         {
-                            if (bool.TryParse(newValue, out var list)) convertedValue = list;
+                            if (bool.TryParse(newValue, out var list)) convertedValue = list; else return false;
                         }
                     }
                     else if (prop.PropertyType == typeof(int))
                     {
-                        if (int.TryParse(newValue, out var list)) convertedValue = list;
+                        if (int.TryParse(newValue, out var list)) convertedValue = list; else return false;
                     }
                     else if (prop.PropertyType == typeof(int?))
                     {
@@ -150,7 +149,7 @@ namespace Dorico.Actions
                         }
                         else
                         {
-                            if (int.TryParse(newValue, out var list)) convertedValue = list;
+                            if (int.TryParse(newValue, out var list)) convertedValue = list; else return false;
                         }
                     }
                     else if (prop.PropertyType == typeof(string))
