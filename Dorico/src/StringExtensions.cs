@@ -26,7 +26,6 @@ namespace Dorico
         /// <summary>
         /// Replace ## with # but keep doubles in effect labels where empasized # occur
         /// </summary>
-        /// <history column=7021066>New method</history>
         public static string StripDoubleHash(this string text)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using static System.Collections.Specialized.BitVector32;
 
 namespace Dorico
 {
@@ -194,7 +193,6 @@ namespace Dorico
         /// Read file content, this version bypasses file locking if possible.
         /// </summary>
         /// <param name="filePath">Path of the file to be read</param>
-        /// <history column=6767583>New method</history>
         public string ReadFileBypassLock(string filePath)
         {
             using FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

@@ -23,7 +23,6 @@ namespace Dorico
         /// <summary>
         /// Path to home folder in Mac, uses one more layer in windows
         /// </summary>
-        /// <history column=7088859>New property</history>
         private static string TildePath
         {
             get
@@ -117,7 +116,6 @@ namespace Dorico
         /// </summary>
         /// <param name="path"></param>
         /// <returns></returns>
-        /// <history column=7088859>Added tilde</history>
         public static string ReplaceKnownPaths(string path, bool log = true)
 		{
 			if (string.IsNullOrWhiteSpace(path)) return path;
@@ -201,7 +199,6 @@ namespace Dorico
         /// </summary>
         /// <param name="path"></param>
         /// <returns></returns>
-        /// <history column=7088859>New method</history>
         public static string FixSeparators(string path)
         {
             // Collapses doubled separators first so a joined "dir/" + "/file" does not leave an
@@ -220,7 +217,6 @@ namespace Dorico
         /// </summary>
         /// <param name="path"></param>
         /// <returns></returns>
-        /// <history column=7088859>New method</history>
         public static string ExpandFolderVariables(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return path;
