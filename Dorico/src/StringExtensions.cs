@@ -29,15 +29,14 @@ namespace Dorico
         public static string StripDoubleHash(this string text)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
-            string s = text;
             System.Text.StringBuilder bld = new System.Text.StringBuilder();
             int hashCounter = 0;
-            for (int cinx = 0; cinx < s.Length; cinx++)
+            for (int cinx = 0; cinx < text.Length; cinx++)
             {
                 // If we see ##, check whether uneven or even number of hashmarks: only add one if we have an uneven count; always act as if we have seen an even count after that
-                if (s[cinx] == '#')
+                if (text[cinx] == '#')
                 {
-                    if (cinx + 1 < s.Length && s[cinx + 1] == '#')
+                    if (cinx + 1 < text.Length && text[cinx + 1] == '#')
                     {
                         if (hashCounter % 2 == 0)
                         {
@@ -55,10 +54,9 @@ namespace Dorico
                         hashCounter++;
                     }
                 }
-                bld.Append(s[cinx]);
+                bld.Append(text[cinx]);
             }
-            s=bld.ToString();
-            return s;
+            return bld.ToString();
         }
 
     }

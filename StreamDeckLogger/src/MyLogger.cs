@@ -393,15 +393,13 @@ namespace StreamDeckLogger
         private static string Read(string path)
         {
             int tries = 0;
-            string content;
             if (!string.IsNullOrWhiteSpace(path))
             {
                 while (tries < 5)
                 {
                     try
                     {
-                        content = File.ReadAllText(path);
-                        return content;
+                        return File.ReadAllText(path);
                     }
                     catch (FileNotFoundException) when (tries < 4)
                     {

@@ -174,9 +174,7 @@ namespace Dorico.Actions
         {
             // The string opens a parenthesis and never closes it. It is compared with
             // LastLoggedSettings, so it must be built the same way on every call.
-            string log = $"(DoricoGUID:{globalSettings.DoricoGUID}";
-
-            return log ?? "";
+            return $"(DoricoGUID:{globalSettings.DoricoGUID}";
         }
 
         #endregion

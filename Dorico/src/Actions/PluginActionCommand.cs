@@ -29,10 +29,7 @@ namespace Dorico.Actions
             public static PluginSettings CreateDefaultSettings()
             {
                 if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.INFO, "Command:PluginSettings");
-                PluginSettings instance = new PluginSettings()
-                {
-                };
-                return instance;
+                return new PluginSettings();
             }
 
             /// <summary>
@@ -133,7 +130,6 @@ namespace Dorico.Actions
 
                 GlobalSettings.Initialize(connection);
 
-                var isGlobalSettingsEmpty = false;
                 // A new button with no stored settings waits for global settings if they have not
                 // arrived; otherwise it handles them at once.
                 if (payload.Settings == null || payload.Settings.Count == 0)
@@ -204,9 +200,6 @@ namespace Dorico.Actions
         /// <param name="constructorcall"></param>
         private void GlobalSettingsChanged(Boolean constructorcall = false)
         {
-
-            Boolean first = false;
-
             // Unsubscribes so this runs only once per instance.
             GlobalSettings.GlobalSettingsChangedEvent -= GlobalSettingsChanged;
         }
@@ -354,9 +347,6 @@ namespace Dorico.Actions
 
             Boolean globalChanged = false;
 
-            Boolean PONs = false;
-            Boolean IACs = false;
-
             // Receiving settings implies the PI is open, so SaveSettings below also sends them to
             // the PI.
             IsVisibleInPropertyInspector = true;
@@ -404,8 +394,7 @@ namespace Dorico.Actions
 
                     case "el":
                     case "enableLogging":
-                        Boolean doIt = Boolean.Parse(value);
-                        this.settings.enableLogging = doIt;
+                        this.settings.enableLogging = Boolean.Parse(value);
                         // Logging is switched on or off by creating or deleting the trigger file,
                         // not only by the saved flag.
                         if (this.settings.enableLogging)
@@ -461,7 +450,7 @@ namespace Dorico.Actions
 
         private void PrepareLevel2()
         {
-            DoricoController.Instance.GetItem(this.settings.selectedLevel1, out bool isSingle, out List<string> names, out List<string> roles);
+            DoricoController.Instance.GetItem(this.settings.selectedLevel1, out bool isSingle, out _, out _);
 
             // When the level 1 item is single, the level 2 list and selection are left as they
             // were, only hidden.
@@ -490,7 +479,7 @@ namespace Dorico.Actions
 
         private void PrepareLevel3()
         {
-            DoricoController.Instance.GetItem(this.settings.selectedLevel1, out bool isSingle, out List<string> names, out List<string> roles);
+            DoricoController.Instance.GetItem(this.settings.selectedLevel1, out bool isSingle, out _, out _);
             if (isSingle)
             {
                 this.settings.showLevel3 = false;
@@ -498,7 +487,7 @@ namespace Dorico.Actions
             else
             {
                 // Level 3 is shown only when neither the level 1 nor the level 2 item is single.
-                DoricoController.Instance.GetItem(this.settings.selectedLevel2, out bool isc, out List<string> names2, out List<string> roles2);
+                DoricoController.Instance.GetItem(this.settings.selectedLevel2, out bool isc, out _, out _);
                 if (isc)
                 {
                     this.settings.showLevel3 = false;
@@ -587,8 +576,7 @@ namespace Dorico.Actions
 
         private string LogSpec()
         {
-            String value = "";
-            return value;
+            return "";
         }
         #endregion
 

@@ -40,14 +40,13 @@ namespace Dorico.Actions
 
         private class PluginSettings : SettingsHandler
         {
-            public static PluginActionCommandList.PluginSettings CreateDefaultSettings()
+            public static PluginSettings CreateDefaultSettings()
             {
                 if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"CommandList:PluginSettings");
-                var instance = new PluginActionCommandList.PluginSettings()
+                return new PluginSettings()
                 {
                     SelectedTab = "tab1"
                 };
-                return instance;
             }
 
             [DoNotSave]
@@ -299,7 +298,7 @@ namespace Dorico.Actions
         {
             if (e.Event != null && e.Event.Context != null && Connection != null && e.Event.Context == Connection.ContextId)
             {
-                var payload = (JToken)e.Event.Payload;
+                var payload = e.Event.Payload;
                 IsVisibleInPropertyInspector = true;
                 var ar = payload.Children().ToList();
                 foreach (var ai in ar)
@@ -639,11 +638,8 @@ namespace Dorico.Actions
             if (changes.Count == 0)
                 return;
 
-            foreach (var item in changes)
+            foreach (var prop in changes)
             {
-                // Each changed setting arrives as a JProperty; a cast failure here would throw out
-                // of the whole handler, so every entry is expected to be a name/value pair.
-                var prop = (JProperty)item;
                 var name = prop.Name;
                 if (prop.Value != null && prop.Value.Type == JTokenType.Array)
                 {
@@ -666,7 +662,7 @@ namespace Dorico.Actions
                 switch (name)
                 {
                     case "el": //enableLogging
-                        if (settings.HandleSetting(name, val, out var dummy))
+                        if (settings.HandleSetting(name, val, out _))
                         {
                             if (settings.enableLogging)
                                 MyLogger.CreateLogTriggerFile();
@@ -675,7 +671,7 @@ namespace Dorico.Actions
                         }
                         break;
                     default:
-                        settings.HandleSetting(name, val, out var dummy2);
+                        settings.HandleSetting(name, val, out _);
                         break;
                 }
             }
@@ -799,7 +795,7 @@ namespace Dorico.Actions
         {
             settings.enableLogging = MyLogger.ShouldILog;
             // Wraps the stored global log ID for display in the panel.
-            settings.LogID = settings.LogID = $"<span class='ts-highlight4'>{GlobalSettings.globalSettings.LogID}</span>";
+            settings.LogID = $"<span class='ts-highlight4'>{GlobalSettings.globalSettings.LogID}</span>";
         }
         #endregion
         #region DoricoController
