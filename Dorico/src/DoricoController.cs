@@ -562,26 +562,26 @@ namespace Dorico
         /// </summary>
         private string GetDisplayName(CommandInfo command)
         {
-            var n = command.DisplayName;
+            var displayName = command.DisplayName;
 
-            if (n == null)
+            if (displayName == null)
             {
                 string name = command.Name;
 
-                int dotPostition = name.IndexOf('.');
-                if (dotPostition > 0)
+                int dotPosition = name.IndexOf('.');
+                if (dotPosition > 0)
                 {
-                    name = name.Substring(dotPostition + 1);
+                    name = name.Substring(dotPosition + 1);
                 }
 
-                // Seperate by CamelCase
-                n = SeperateByCamelCase(name);
+                // Separate by CamelCase
+                displayName = SeparateByCamelCase(name);
             }
 
-            return n;
+            return displayName;
         }
 
-        private string SeperateByCamelCase(string text, char splitChar = ' ')
+        private string SeparateByCamelCase(string text, char splitChar = ' ')
         {
             StringBuilder result = new StringBuilder();
             for (int i = 0; i < text.Length; i++)

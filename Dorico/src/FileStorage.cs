@@ -81,8 +81,8 @@ namespace Dorico
 
                         if (!String.IsNullOrEmpty(streamDeckLogPath))
                         {
-                            ZipArchiveEntry settingsEntry = archive.CreateEntry(Path.GetFileName(streamDeckLogPath));
-                            using (Stream entryStream = settingsEntry.Open())
+                            ZipArchiveEntry streamDeckLogEntry = archive.CreateEntry(Path.GetFileName(streamDeckLogPath));
+                            using (Stream entryStream = streamDeckLogEntry.Open())
                             using (StreamWriter writer = new StreamWriter(entryStream))
                             {
                                 // FileShare.ReadWrite lets the file be opened while another

@@ -26,7 +26,7 @@ namespace Dorico
         private const int MonitorIntervalMs = 1000;
         private CancellationTokenSource monitoringToken;
         private Thread monitoringThread = null;
-        private int fileLengt = 0;
+        private int fileLength = 0;
         private DateTime lastWriteTime = DateTime.MinValue;
 
         /// <summary>

@@ -197,12 +197,12 @@ namespace Dorico.Actions
         {
             get
             {
-                string[] ay = { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+                string[] pathParts = { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                                 "Library",
                                 "Application Support",
                                 "se.torrenia.midi.sdPlugin",
                                 "StreamDeckDoricoGlobalSettings.json" };
-                return Path.Combine(ay);
+                return Path.Combine(pathParts);
             }
         }
 
@@ -363,11 +363,11 @@ namespace Dorico.Actions
         /// Applies only known keys whose values are non-blank and different from the current ones.
         /// Returns true if at least one value changed.
         /// </summary>
-        private static bool DecipherJson(List<JToken> x)
+        private static bool DecipherJson(List<JToken> items)
         {
-            if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"GlobalSettings:ReceivedGlobalSettings [Global settings item count={x.Count}]");
+            if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"GlobalSettings:ReceivedGlobalSettings [Global settings item count={items.Count}]");
             bool isReceived = false;
-            foreach (JToken jt in x)
+            foreach (JToken jt in items)
             {
                 try
                 {

@@ -487,8 +487,8 @@ namespace Dorico.Actions
             else
             {
                 // Level 3 is shown only when neither the level 1 nor the level 2 item is single.
-                DoricoController.Instance.GetItem(this.settings.selectedLevel2, out bool isc, out _, out _);
-                if (isc)
+                DoricoController.Instance.GetItem(this.settings.selectedLevel2, out bool isLevel2Single, out _, out _);
+                if (isLevel2Single)
                 {
                     this.settings.showLevel3 = false;
                 }

@@ -300,10 +300,10 @@ namespace Dorico.Actions
             {
                 var payload = e.Event.Payload;
                 IsVisibleInPropertyInspector = true;
-                var ar = payload.Children().ToList();
-                foreach (var ai in ar)
+                var jTokens = payload.Children().ToList();
+                foreach (var jToken in jTokens)
                 {
-                    var prop = (JProperty)ai;
+                    var prop = (JProperty)jToken;
                     var name = prop.Name;
                     var val = prop.Value.ToObject<string>();
                     if (name == "ViewLog")
@@ -462,9 +462,9 @@ namespace Dorico.Actions
 
         private async Task UploadLogFileAsync()
         {
-            string snurr = "<img src=\"../Images/VZvw.gif\" style=\"width:20px; height:20px;margin-bottom:-5px; margin-left:10px;\" />";
+            string spinner = "<img src=\"../Images/VZvw.gif\" style=\"width:20px; height:20px;margin-bottom:-5px; margin-left:10px;\" />";
             string text = "&nbsp;Uploading log file, please wait...";
-            settings.LogID = $"<span class='ts-highlight2'>{snurr}{text}</span>";
+            settings.LogID = $"<span class='ts-highlight2'>{spinner}{text}</span>";
             await SendToPI();
 
             var cts = new CancellationTokenSource();
@@ -476,7 +476,7 @@ namespace Dorico.Actions
                 {
                     await Task.Delay(2500, cts.Token);
                     text += ".";
-                    settings.LogID = $"<span class='ts-highlight2'>{snurr}{text}</span>";
+                    settings.LogID = $"<span class='ts-highlight2'>{spinner}{text}</span>";
                     await SendToPI();
                 }
             }, cts.Token);
@@ -705,7 +705,7 @@ namespace Dorico.Actions
         /// HTML-encodes parameter names before they are put into markup; null becomes an empty
         /// string.
         /// </summary>
-        internal static string ab(string s) => WebUtility.HtmlEncode(s ?? string.Empty);
+        internal static string HtmlEncode(string s) => WebUtility.HtmlEncode(s ?? string.Empty);
         private void PrepareParameters(string name)
         {
             CommandInfo ci = Dorico.DoricoController.Instance.GetDoricoCommand(name);
@@ -713,9 +713,9 @@ namespace Dorico.Actions
                 settings.Parameters = string.Empty;
             else
             {
-                var req = ci.RequiredParameters?.Any() == true ? string.Join(",<wbr/> ", ci.RequiredParameters.Select(p => $"<span class=\"ts-param\">{ab(p)}</span>"))
+                var req = ci.RequiredParameters?.Any() == true ? string.Join(",<wbr/> ", ci.RequiredParameters.Select(p => $"<span class=\"ts-param\">{HtmlEncode(p)}</span>"))
                                           : "<span class=\"ts-param-none\">(none)</span>";
-                var opt = ci.OptionalParameters?.Any() == true ? string.Join(",<wbr/> ", ci.OptionalParameters.Select(p => $"<span class=\"ts-param\">{ab(p)}</span>"))
+                var opt = ci.OptionalParameters?.Any() == true ? string.Join(",<wbr/> ", ci.OptionalParameters.Select(p => $"<span class=\"ts-param\">{HtmlEncode(p)}</span>"))
                                           : "<span class=\"ts-param-none\">(none)</span>";
 
                 settings.Parameters =

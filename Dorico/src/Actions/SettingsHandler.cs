@@ -108,12 +108,12 @@ namespace Dorico.Actions
                 {
                     if (StreamDeckLogger.MyLogger.ShouldILog)
                     {
-                        string temp = oldValue?.ToString();
+                        string oldText = oldValue?.ToString();
                         if (oldValue is string os)
                         {
-                            temp = os.OnOneRow();
+                            oldText = os.OnOneRow();
                         }
-                        StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"{callerClassName}:{callerMethodName} [{contextId} {prop.Name}({jsonPropertyName}): Not allowed to be empty, keeping old value '{temp}']");
+                        StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"{callerClassName}:{callerMethodName} [{contextId} {prop.Name}({jsonPropertyName}): Not allowed to be empty, keeping old value '{oldText}']");
                     }
                     return false;
                 }
@@ -124,7 +124,7 @@ namespace Dorico.Actions
                     {
                         // A value that doesn't parse, here and for the types below, is refused
                         // and the old value kept.
-                        if (bool.TryParse(newValue, out var list)) convertedValue = list; else return false;
+                        if (bool.TryParse(newValue, out var parsed)) convertedValue = parsed; else return false;
                     }
                     else if (prop.PropertyType == typeof(bool?))
                     {
@@ -134,12 +134,12 @@ namespace Dorico.Actions
                         }
                         else
                         {
-                            if (bool.TryParse(newValue, out var list)) convertedValue = list; else return false;
+                            if (bool.TryParse(newValue, out var parsed)) convertedValue = parsed; else return false;
                         }
                     }
                     else if (prop.PropertyType == typeof(int))
                     {
-                        if (int.TryParse(newValue, out var list)) convertedValue = list; else return false;
+                        if (int.TryParse(newValue, out var parsed)) convertedValue = parsed; else return false;
                     }
                     else if (prop.PropertyType == typeof(int?))
                     {
@@ -149,7 +149,7 @@ namespace Dorico.Actions
                         }
                         else
                         {
-                            if (int.TryParse(newValue, out var list)) convertedValue = list; else return false;
+                            if (int.TryParse(newValue, out var parsed)) convertedValue = parsed; else return false;
                         }
                     }
                     else if (prop.PropertyType == typeof(string))
@@ -177,9 +177,9 @@ namespace Dorico.Actions
                 {
                     if (StreamDeckLogger.MyLogger.ShouldILog)
                     {
-                        string temp = oldValue is not string os ? oldValue?.ToString() : os.OnOneRow();
-                        string temp1 = newValue is not string ns ? newValue?.ToString() : ns.OnOneRow();
-                        StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"{callerClassName}:{callerMethodName} [{contextId} {prop.Name}({jsonPropertyName}): '{temp}' => '{temp1}']");
+                        string oldText = oldValue is not string os ? oldValue?.ToString() : os.OnOneRow();
+                        string newText = newValue is not string ns ? newValue?.ToString() : ns.OnOneRow();
+                        StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"{callerClassName}:{callerMethodName} [{contextId} {prop.Name}({jsonPropertyName}): '{oldText}' => '{newText}']");
                     }
                     prop.SetValue(this, convertedValue);
                     ChangeMade = true;
